@@ -74,7 +74,7 @@ namespace USBDeviceDetector
             get
             {
                 string ret;
-                GetProperty(Id, PortableDeviceProperties.WPD_OBJECT_PARENT_ID, out ret);
+                GetProperty(Id, PortableDeviceProperties.WPD_OBJECT_CONTAINER_FUNCTIONAL_OBJECT_ID, out ret);
                 return ret;
             }
         }
