@@ -153,12 +153,20 @@ namespace USBDeviceDetector
 
             // Open must come first: Content, Properties and the root values all come from an open
             // session, and the property getters rely on deviceValues being set here.
-            device.Content(out deviceContent);
-            deviceContent.Properties(out deviceProperties);
-            deviceProperties.GetValues(PortableDeviceObject.RootId, null, out deviceValues);
+            try
+            {
+                device.Content(out deviceContent);
+                deviceContent.Properties(out deviceProperties);
+                deviceProperties.GetValues(PortableDeviceObject.RootId, null, out deviceValues);
+            }
+            catch
+            {
+                device.Close();
+                throw;
+            }
 
-            // Set last, so a failure in any step above leaves the device marked as not connected
-            // and Connect can be retried.
+            // Set last, so a failure in any step above closes the session again, leaves the
+            // device marked as not connected, and Connect can be retried.
             IsConnected = true;
         }
 

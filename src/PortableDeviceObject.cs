@@ -315,12 +315,10 @@ namespace USBDeviceDetector
                 }
                 else if (typeof(T) == typeof(DateTime?))
                 {
-                    float val;
-                    objectProperties.GetFloatValue(ref key, out val);
-                    // The date is read as a float and treated as an OLE Automation date. A float
-                    // holds only about seven significant digits, so the time of day loses
-                    // precision.
-                    value = (T)(object)DateTime.FromOADate((double)val);
+                    tag_inner_PROPVARIANT val;
+                    objectProperties.GetValue(ref key, out val);
+                    // Dates are VT_DATE values: OLE Automation dates held as a double.
+                    value = (T)(object)DateTime.FromOADate(val.date);
                 }
                 else if (typeof(T) == typeof(bool))
                 {
@@ -426,17 +424,22 @@ namespace USBDeviceDetector
             byte[] buf = new byte[1024];
             IntPtr pcbReadOrg;
             int pcbRead;
-            do
+            try
             {
-                // The read count is written through a raw pointer into the local pcbRead, which is
-                // why the method is unsafe.
-                pcbReadOrg = new IntPtr(&pcbRead);
-                streamData.Read(buf, 1024, pcbReadOrg);
-                // A read of 0 bytes writes nothing and then ends the loop.
-                streamComTemp.Write(buf, 0, pcbRead);
-            } while (pcbRead > 0);
-
-            streamComTemp.Close();
+                do
+                {
+                    // The read count is written through a raw pointer into the local pcbRead, which is
+                    // why the method is unsafe.
+                    pcbReadOrg = new IntPtr(&pcbRead);
+                    streamData.Read(buf, 1024, pcbReadOrg);
+                    // A read of 0 bytes writes nothing and then ends the loop.
+                    streamComTemp.Write(buf, 0, pcbRead);
+                } while (pcbRead > 0);
+            }
+            finally
+            {
+                streamComTemp.Close();
+            }
 
             return objectSaveAs;
         }

@@ -15,6 +15,15 @@ namespace PortableDeviceApiLib
         public uint pid;
     }
 
+    /// <summary>
+    /// A PROPVARIANT with only the members read here: its type and a VT_DATE value.
+    /// </summary>
+    public struct tag_inner_PROPVARIANT
+    {
+        public ushort vt;
+        public double date;
+    }
+
     public interface IPortableDevice
     {
         void Open(string pszPnPDeviceID, IPortableDeviceValues pClientInfo);
@@ -41,7 +50,7 @@ namespace PortableDeviceApiLib
         void GetSignedIntegerValue(ref _tagpropertykey key, out int pValue);
         void GetGuidValue(ref _tagpropertykey key, out Guid pValue);
         void GetUnsignedLargeIntegerValue(ref _tagpropertykey key, out ulong pValue);
-        void GetFloatValue(ref _tagpropertykey key, out float pValue);
+        void GetValue(ref _tagpropertykey key, out tag_inner_PROPVARIANT pValue);
         void GetBoolValue(ref _tagpropertykey key, out int pValue);
     }
 

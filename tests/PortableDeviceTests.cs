@@ -109,7 +109,7 @@ namespace USBDeviceDetector.Tests
             Assert.True(song.IsFile);
             Assert.Equal("/Internal/Music/Rock/song.mp3", song.FullName);
             Assert.Equal(3000UL, song.Size);
-            Assert.InRange(song.DateModified.Value, SongModified.AddMinutes(-5), SongModified.AddMinutes(5));
+            Assert.Equal(SongModified, song.DateModified);
             Assert.Equal("Internal/Music/Rock", song.ParentId);
             Assert.Equal("Internal", song.ParentContainerId);
             Assert.Equal("/Internal/Music/Rock", song.Parent.FullName);
