@@ -16,11 +16,10 @@ namespace PortableDeviceApiLib
     }
 
     /// <summary>
-    /// A PROPVARIANT with only the members read here: its type and a VT_DATE value.
+    /// A PROPVARIANT with only the member read here: a VT_DATE value.
     /// </summary>
     public struct tag_inner_PROPVARIANT
     {
-        public ushort vt;
         public double date;
     }
 

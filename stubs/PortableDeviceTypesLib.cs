@@ -29,7 +29,7 @@ namespace PortableDeviceTypesLib
         public void GetSignedIntegerValue(ref _tagpropertykey key, out int pValue) { pValue = (int)Get(key); }
         public void GetGuidValue(ref _tagpropertykey key, out Guid pValue) { pValue = (Guid)Get(key); }
         public void GetUnsignedLargeIntegerValue(ref _tagpropertykey key, out ulong pValue) { pValue = (ulong)Get(key); }
-        public void GetValue(ref _tagpropertykey key, out tag_inner_PROPVARIANT pValue) { pValue = new tag_inner_PROPVARIANT { vt = 7 /* VT_DATE */, date = (double)Get(key) }; }
+        public void GetValue(ref _tagpropertykey key, out tag_inner_PROPVARIANT pValue) { pValue = new tag_inner_PROPVARIANT { date = (double)Get(key) }; }
         public void GetBoolValue(ref _tagpropertykey key, out int pValue) { pValue = (bool)Get(key) ? -1 : 0; }
     }
 
