@@ -111,17 +111,13 @@ namespace USBDeviceDetector
                 if (typeof(T) == typeof(string))
                 {
                     string val;
-                    // Copied to a local because the COM call takes the key by ref and the
-                    // parameter should stay unchanged.
-                    _tagpropertykey propertyKey = key;
-                    deviceValues.GetStringValue(ref propertyKey, out val);
+                    deviceValues.GetStringValue(ref key, out val);
                     value = (T)(object)val;
                 }
                 else if (typeof(T) == typeof(int))
                 {
                     int val;
-                    _tagpropertykey propertyKey = key;
-                    deviceValues.GetSignedIntegerValue(ref propertyKey, out val);
+                    deviceValues.GetSignedIntegerValue(ref key, out val);
                     value = (T)(object)val;
                 }
             }
