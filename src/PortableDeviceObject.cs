@@ -350,10 +350,7 @@ namespace USBDeviceDetector
                 // Fetches one id at a time; fetched becomes 0 at the end, which ends the loop.
                 objectIds.Next(1, out objectId, ref fetched);
                 if (fetched > 0)
-                {
-                    PortableDeviceObject dev = new PortableDeviceObject(this.device, objectId, this.FullName);
-                    yield return dev;
-                }
+                    yield return new PortableDeviceObject(this.device, objectId, this.FullName);
             } while (fetched > 0);
         }
 
