@@ -417,9 +417,9 @@ namespace USBDeviceDetector
             string objectName = Path.GetFileName(Name);
             string objectSaveAs = Path.Combine(dstDir, objectName);
 
-            FileStream streamComTemp = new FileStream(objectSaveAs, FileMode.Create, FileAccess.Write);
+            FileStream fileStream = new FileStream(objectSaveAs, FileMode.Create, FileAccess.Write);
             byte[] buf = new byte[1024];
-            IntPtr pcbReadOrg;
+            IntPtr pcbReadPointer;
             int pcbRead;
             try
             {
@@ -427,15 +427,15 @@ namespace USBDeviceDetector
                 {
                     // The read count is written through a raw pointer into the local pcbRead, which is
                     // why the method is unsafe.
-                    pcbReadOrg = new IntPtr(&pcbRead);
-                    streamData.Read(buf, 1024, pcbReadOrg);
+                    pcbReadPointer = new IntPtr(&pcbRead);
+                    streamData.Read(buf, 1024, pcbReadPointer);
                     // A read of 0 bytes writes nothing and then ends the loop.
-                    streamComTemp.Write(buf, 0, pcbRead);
+                    fileStream.Write(buf, 0, pcbRead);
                 } while (pcbRead > 0);
             }
             finally
             {
-                streamComTemp.Close();
+                fileStream.Close();
             }
 
             return objectSaveAs;
