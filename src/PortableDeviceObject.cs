@@ -428,7 +428,7 @@ namespace USBDeviceDetector
                     // The read count is written through a raw pointer into the local pcbRead, which is
                     // why the method is unsafe.
                     pcbReadPointer = new IntPtr(&pcbRead);
-                    streamData.Read(buf, 1024, pcbReadPointer);
+                    streamData.Read(buf, buf.Length, pcbReadPointer);
                     // A read of 0 bytes writes nothing and then ends the loop.
                     fileStream.Write(buf, 0, pcbRead);
                 } while (pcbRead > 0);
